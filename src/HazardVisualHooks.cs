@@ -181,7 +181,7 @@ internal sealed class HazardVisualHooks : IDisposable {
         }
         // The entity remains one logical object. Duplicate and widen it
         // only for this composition pass, then copy live state from the original.
-        float extension = controller.Geometry.SideExtension;
+        float extension = (float)controller.Geometry.SideExtension;
         var preview = lavaPreviews.GetValue(surface, source => (LavaRect) Clone.Invoke(source, null)!);
         // Widened by the extension on both sides: width 320 with extension 80 gives 480, shifted
         // left by 80.

@@ -86,8 +86,8 @@ public sealed class UltrawideSettings : EverestModuleSettings
     public BoundaryOutlinePreset BoundaryOutline
     {
         get => boundaryOutline;
-        // An undefined value becomes Darkest, not the field's initial Auto.
-        set => boundaryOutline = System.Enum.IsDefined(value) ? value : BoundaryOutlinePreset.Darkest;
+        // An undefined value becomes Black, not the field's initial Auto.
+        set => boundaryOutline = System.Enum.IsDefined(value) ? value : BoundaryOutlinePreset.Black;
     }
 
     public int BoundaryOpacity
