@@ -12,8 +12,8 @@ public class SpriteBatch
     public void Begin(SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState,
         DepthStencilState depthStencilState, RasterizerState rasterizerState, Effect effect, Matrix transformMatrix)
     {
+        Monocle.Draw.Record($"Begin @{transformMatrix.Translation.X + 0f:0.##},{transformMatrix.Translation.Y + 0f:0.##}");
         Matrix = transformMatrix;
-        Monocle.Draw.Record($"Begin @{transformMatrix.Translation.X:0.##},{transformMatrix.Translation.Y:0.##}");
     }
 
     public void End()
