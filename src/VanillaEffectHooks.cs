@@ -146,7 +146,7 @@ internal sealed class VanillaEffectHooks : IDisposable {
                 }
                 c.EmitDelegate<Func<float, float>>(_ => controller.OutputWidth + 2);
                 c.Index = 0;
-                if (!c.TryGotoNext(MoveType.After, i => i.MatchCall<Matrix>("CreateTranslation") && i.Previous?.OpCode == OpCodes.Ldc_R4)) {
+                if (!c.TryGotoNext(MoveType.Before, i => i.MatchCall<Matrix>("CreateTranslation") && i.Previous?.OpCode == OpCodes.Ldc_R4)) {
                     throw new InvalidOperationException("Starfield wipe star position site changed");
                 }
                 // X scales with output width. At 2560, a star at 960 moves to 1280.

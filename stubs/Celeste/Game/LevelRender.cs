@@ -14,6 +14,7 @@ public partial class Level
     {
         Background.BeforeRender(this);
         Foreground.BeforeRender(this);
+        Wipe?.BeforeRender(this);
         base.BeforeRender();
     }
 
