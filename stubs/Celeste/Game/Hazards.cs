@@ -20,13 +20,8 @@ public class Lightning : Entity
             renderer.Edges.Add(new(this));
     }
 
-    /// <summary>Hides it and drops its edges from the scene's renderers.</summary>
-    public void Disappear()
-    {
-        disappearing = true;
-        foreach (var renderer in Scene.Renderers.OfType<LightningRenderer>())
-            renderer.Edges.RemoveAll(edge => edge.Parent == this);
-    }
+    /// <summary>Hides it; its edges stay with the renderers.</summary>
+    public void Disappear() => disappearing = true;
 
     public override void Update()
     {

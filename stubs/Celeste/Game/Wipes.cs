@@ -1,4 +1,5 @@
-// Stand-in for the host: screen wipes, drawn in 1920x1080 screen space after the HUD.
+// Stand-in for the host: screen wipes, drawn after the HUD: door and band wipes as rects in output pixels,
+// shaped wipes through DrawPrimitives, whose 1920x1080 space is scaled to the viewport.
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -15,7 +16,7 @@ public abstract partial class ScreenWipe
     public static void DrawPrimitives(VertexPositionColor[] vertices)
     {
         Viewport viewport = Engine.Viewport;
-        Matrix matrix = Matrix.CreateScale(Engine.ScreenMatrix.M11) * Matrix.CreateTranslation(viewport.X, viewport.Y, 0f);
+        Matrix matrix = Matrix.CreateScale(viewport.Width / 1920f) * Matrix.CreateTranslation(viewport.X, viewport.Y, 0f);
         Draw.Record($"Wipe x {string.Join(",", vertices.Select(vertex => vertex.Position.X).Distinct())} scale {matrix.M11:0.##},{matrix.M22:0.##} @{matrix.M41:0.##},{matrix.M42:0.##}");
     }
 
@@ -33,7 +34,8 @@ public class KeyDoorWipe : ScreenWipe
     public override void Render(Scene scene)
     {
         float door = 960f * Percent;
-        DrawPrimitives([.. Quad(0f, 0f, door, 1080f), .. Quad(1920f - door, 0f, door, 1080f)]);
+        Draw.Rect(0f, 0f, door, 1080f, Color.Black);
+        Draw.Rect(1920f - door, 0f, door, 1080f, Color.Black);
     }
 }
 
@@ -44,7 +46,7 @@ public class FallWipe : ScreenWipe
     public override void Render(Scene scene)
     {
         float center = 960f;
-        DrawPrimitives(Quad(0f, 0f, center * 2f, 1080f * Percent));
+        Draw.Rect(0f, 0f, center * 2f, 1080f * Percent, Color.Black);
     }
 }
 
@@ -55,7 +57,7 @@ public class MountainWipe : ScreenWipe
     public override void Render(Scene scene)
     {
         float center = 960f, half = center * Percent;
-        DrawPrimitives(Quad(center - half, 0f, half * 2f, 1080f));
+        Draw.Rect(center - half, 0f, half * 2f, 1080f, Color.Black);
     }
 }
 

@@ -38,7 +38,7 @@ public static class Draw
     internal static void Record(string line)
     {
         var translation = SpriteBatch.Matrix.Translation;
-        Log.Add(translation == Vector3.Zero ? line : $"{line} @{translation.X:0.##},{translation.Y:0.##}");
+        Log.Add(translation == Vector3.Zero ? line : $"{line} @{translation.X + 0f:0.##},{translation.Y + 0f:0.##}");
     }
 
     public static void Rect(float x, float y, float width, float height, Color color)
