@@ -10,7 +10,8 @@ namespace On
     internal static class Target
     {
         private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-        internal static MethodBase Method(Type type, string name) => type.GetMethod(name, All)!;
+        internal static void Add(Type type, string name, Delegate hook) => HookEndpointManager.Add(type.GetMethod(name, All)!, hook);
+        internal static void Remove(Type type, string name, Delegate hook) => HookEndpointManager.Remove(type.GetMethod(name, All)!, hook);
     }
 }
 
@@ -24,13 +25,13 @@ namespace On.Monocle
         public delegate void hook_Update(orig_Update orig, global::Monocle.Engine self, GameTime gameTime);
         public static event hook_RenderCore RenderCore
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(global::Monocle.Engine), nameof(RenderCore)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(global::Monocle.Engine), nameof(RenderCore)), value);
+            add => Target.Add(typeof(global::Monocle.Engine), nameof(RenderCore), value);
+            remove => Target.Remove(typeof(global::Monocle.Engine), nameof(RenderCore), value);
         }
         public static event hook_Update Update
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(global::Monocle.Engine), nameof(Update)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(global::Monocle.Engine), nameof(Update)), value);
+            add => Target.Add(typeof(global::Monocle.Engine), nameof(Update), value);
+            remove => Target.Remove(typeof(global::Monocle.Engine), nameof(Update), value);
         }
     }
 }
@@ -43,8 +44,8 @@ namespace On.Celeste
         public delegate void hook_Render(orig_Render orig, G.HiresRenderer self, global::Monocle.Scene scene);
         public static event hook_Render Render
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.HiresRenderer), nameof(Render)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.HiresRenderer), nameof(Render)), value);
+            add => Target.Add(typeof(G.HiresRenderer), nameof(Render), value);
+            remove => Target.Remove(typeof(G.HiresRenderer), nameof(Render), value);
         }
     }
 
@@ -54,8 +55,8 @@ namespace On.Celeste
         public delegate void hook_Begin(orig_Begin orig, G.LevelExit self);
         public static event hook_Begin Begin
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.LevelExit), nameof(Begin)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.LevelExit), nameof(Begin)), value);
+            add => Target.Add(typeof(G.LevelExit), nameof(Begin), value);
+            remove => Target.Remove(typeof(G.LevelExit), nameof(Begin), value);
         }
     }
 
@@ -65,8 +66,8 @@ namespace On.Celeste
         public delegate void hook_Update(orig_Update orig, G.Level self);
         public static event hook_Update Update
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.Level), nameof(Update)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.Level), nameof(Update)), value);
+            add => Target.Add(typeof(G.Level), nameof(Update), value);
+            remove => Target.Remove(typeof(G.Level), nameof(Update), value);
         }
     }
 
@@ -76,8 +77,8 @@ namespace On.Celeste
         public delegate void hook_ResetPosition(orig_ResetPosition orig, G.Snowball self);
         public static event hook_ResetPosition ResetPosition
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.Snowball), nameof(ResetPosition)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.Snowball), nameof(ResetPosition)), value);
+            add => Target.Add(typeof(G.Snowball), nameof(ResetPosition), value);
+            remove => Target.Remove(typeof(G.Snowball), nameof(ResetPosition), value);
         }
     }
 
@@ -87,8 +88,8 @@ namespace On.Celeste
         public delegate void hook_Added(orig_Added orig, G.AngryOshiro self, global::Monocle.Scene scene);
         public static event hook_Added Added
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.AngryOshiro), nameof(Added)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.AngryOshiro), nameof(Added)), value);
+            add => Target.Add(typeof(G.AngryOshiro), nameof(Added), value);
+            remove => Target.Remove(typeof(G.AngryOshiro), nameof(Added), value);
         }
     }
 
@@ -98,8 +99,8 @@ namespace On.Celeste
         public delegate void hook_Added(orig_Added orig, G.FinalBossShot self, global::Monocle.Scene scene);
         public static event hook_Added Added
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.FinalBossShot), nameof(Added)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.FinalBossShot), nameof(Added)), value);
+            add => Target.Add(typeof(G.FinalBossShot), nameof(Added), value);
+            remove => Target.Remove(typeof(G.FinalBossShot), nameof(Added), value);
         }
     }
 
@@ -109,8 +110,8 @@ namespace On.Celeste
         public delegate void hook_Render(orig_Render orig, G.OuiMainMenu self);
         public static event hook_Render Render
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.OuiMainMenu), nameof(Render)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.OuiMainMenu), nameof(Render)), value);
+            add => Target.Add(typeof(G.OuiMainMenu), nameof(Render), value);
+            remove => Target.Remove(typeof(G.OuiMainMenu), nameof(Render), value);
         }
     }
 
@@ -122,13 +123,13 @@ namespace On.Celeste
         public delegate void hook_Update(orig_Update orig, G.LavaRect self);
         public static event hook_Render Render
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.LavaRect), nameof(Render)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.LavaRect), nameof(Render)), value);
+            add => Target.Add(typeof(G.LavaRect), nameof(Render), value);
+            remove => Target.Remove(typeof(G.LavaRect), nameof(Render), value);
         }
         public static event hook_Update Update
         {
-            add => HookEndpointManager.Add(Target.Method(typeof(G.LavaRect), nameof(Update)), value);
-            remove => HookEndpointManager.Remove(Target.Method(typeof(G.LavaRect), nameof(Update)), value);
+            add => Target.Add(typeof(G.LavaRect), nameof(Update), value);
+            remove => Target.Remove(typeof(G.LavaRect), nameof(Update), value);
         }
     }
 }

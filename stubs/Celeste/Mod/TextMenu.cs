@@ -23,41 +23,9 @@ namespace Celeste
         }
 
         public Item Current => Selection >= 0 && Selection < Items.Count ? Items[Selection] : null;
-        private TextMenuExt.SubMenu Open => Current is TextMenuExt.SubMenu { Focused: true } open ? open : null;
-
-        /// <summary>Moves to the next selectable item in a direction, inside an entered submenu.</summary>
-        public void MoveSelection(int direction)
-        {
-            if (!Focused)
-                return;
-            if (Open is { } open)
-                open.Selection = Next(open.Items, open.Selection, direction);
-            else
-                Selection = Next(Items, Selection, direction);
-        }
-
-        internal static int Next(List<Item> items, int from, int direction)
-        {
-            for (int i = from + direction; i >= 0 && i < items.Count; i += direction)
-                if (items[i].Selectable)
-                    return i;
-            return from;
-        }
-
         public void LeftPressed() { if (Focused) Current?.LeftPressed(); }
         public void RightPressed() { if (Focused) Current?.RightPressed(); }
         public void ConfirmPressed() { if (Focused) Current?.ConfirmPressed(); }
-
-        /// <summary>Leaves an entered submenu, else closes the menu.</summary>
-        public void CancelPressed()
-        {
-            if (!Focused)
-                return;
-            if (Open is { } open)
-                open.Focused = false;
-            else
-                Close();
-        }
 
         public void Close()
         {

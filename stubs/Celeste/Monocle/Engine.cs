@@ -155,7 +155,6 @@ public class EntityList(Scene scene) : IEnumerable<Entity>
 
     public void Add(Entity entity) => adding.Add(entity);
     public void Remove(Entity entity) => removing.Add(entity);
-    public int Count => entities.Count;
 
     public void UpdateLists()
     {
@@ -180,7 +179,6 @@ public class EntityList(Scene scene) : IEnumerable<Entity>
 public class Tracker(Scene scene)
 {
     public List<Entity> GetEntities<T>() where T : Entity => [.. scene.Entities.Where(entity => entity is T)];
-    public T GetEntity<T>() where T : Entity => scene.Entities.OfType<T>().FirstOrDefault();
 }
 
 public class Entity
@@ -241,8 +239,6 @@ public class Component(bool active, bool visible)
 public class Coroutine : Component
 {
     private readonly Stack<IEnumerator> running = new();
-    public bool Finished => running.Count == 0;
-
     public Coroutine(IEnumerator routine) : base(true, false) => running.Push(routine);
 
     public override void Update()
