@@ -21,13 +21,13 @@ public class EffectsTests
     [InlineData("GlassBlockBg", "Rect 400,40 1x1")]
     [InlineData("SummitCloud", "Rect 80,0 40x10")]
     [InlineData("FormationBackdrop", "Rect -161,-1 642x182")]
-    [InlineData("Overlay", "Rect -970,-10 3860x1100")]
+    [InlineData("Overlay", "Rect -970,-10 3860x1100 #00000066 @640,0")] // HUD batch: 960 HUD units at scale 2/3
     [InlineData("BlackholeBG", "Centered black hole at 320,90")]
     [InlineData("SpotlightWipe", "Wipe x 280,680 scale 1.33,0.67")]
     public void EffectFollowsTheWideView(string type, string text)
     {
         using var host = Wide();
-        host.Enter(Activator.CreateInstance(typeof(Level).Assembly.GetType("Celeste." + type)!)!);
+        host.Enter(Activator.CreateInstance(typeof(Level).Assembly.GetType("Celeste." + type)!)!, new HudRenderer());
         Drew(host.Frame(), text);
     }
 

@@ -33,11 +33,17 @@ public class ExitTests
         Assert.All(widths[4..], width => Assert.Equal(Menu, width));
         Assert.Equal(widths.OrderDescending(), widths);
 
+        // The HUD batch is translated by SideExtension*6 = 320: fades span -10..2570 and 0..2560 on screen, the
+        // climb button at its hidden start lands at -400, left of the screen, and at its target at 400+320.
         Engine.Scene.Add(new KeyboardConfigUI());
         Assert.Empty(new[] { "Rect 0,0 2560x1080 #000000FF", "Mountain projection aspect 2.37",
             "Buffer mountain 2560x1080 at 0,0 #FFFFFFFF", "Texture vignette at 0,0 scale 1.33,1 #FFFFFFFF",
-            "Centered snow at 1920,700 scale 1,1 #FFFFFFFF", "Rect -330,-10 2580x1100 #3F3F3F3F", "Rect -320,1000 2560x80 #0000007F",
-            "Centered climb at -720,480 scale 1,1 #FFFFFFFF", "Rect -320,0 2560x1080 #000000E5" }.Except(host.Frame()));
+            "Centered snow at 1920,700 scale 1,1 #FFFFFFFF", "Begin @320,0", "Rect -330,-10 2580x1100 #3F3F3F3F @320,0",
+            "Rect -320,1000 2560x80 #0000007F @320,0", "Centered climb at -720,480 scale 1,1 #FFFFFFFF @320,0",
+            "Rect -320,0 2560x1080 #000000E5 @320,0" }.Except(host.Frame()));
+        var climb = Engine.Scene.Entities.OfType<OuiMainMenu>().Single().Buttons[0];
+        climb.Position = climb.TargetPosition;
+        Assert.Contains("Centered climb at 400,480 scale 1,1 #FFFFFFFF @320,0", host.Frame());
     }
 
     [Fact]

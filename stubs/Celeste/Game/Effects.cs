@@ -329,8 +329,8 @@ public class FormationBackdrop : Entity
     }
 }
 
-/// <summary>A hires overlay whose fade covers the 1920x1080 screen.</summary>
-public class Overlay : Entity
+/// <summary>A hires overlay whose fade covers the 1920x1080 HUD screen; the HudRenderer draws it.</summary>
+public class Overlay : HudEntity
 {
     public float Fade = 1;
     public override void Render() => RenderFade();

@@ -1,11 +1,12 @@
-// Stand-in for the host: HUD renderers and the HUD entities they draw in screen space (world prompts and messages).
+// Stand-in for the host: HUD renderers and the HUD entities they draw in 1920x1080 HUD space (world prompts and
+// messages here; menus, the title screen, the main menu and Overlay beside their scenes).
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Monocle;
 
 namespace Celeste;
 
-/// <summary>An entity drawn by the HudRenderer in 1920x1080 screen space; Level.Render skips it.</summary>
+/// <summary>An entity drawn by the HudRenderer in 1920x1080 HUD space; Level.Render skips it.</summary>
 public abstract class HudEntity(Vector2 position = default) : Entity(position);
 
 public class HiresRenderer : Renderer

@@ -17,13 +17,15 @@ public class OverworldLoader : Scene
     }
 }
 
-/// <summary>Its renderers (mountain, snow), then its entities (title screen, main menu), in screen space.</summary>
+/// <summary>The mountain and the snow in screen space, then its HudRenderer drawing its entities (title screen,
+/// main menu, menus) in HUD space.</summary>
 public class Overworld : Scene
 {
     public Overworld()
     {
         Add(new MountainRenderer());
         Add(new HiresSnow());
+        Add(new HudRenderer());
         Add(new OuiTitleScreen());
         Add(new OuiMainMenu());
     }
@@ -31,11 +33,13 @@ public class Overworld : Scene
     public override void Render()
     {
         Level.BeginBatch(Engine.ScreenMatrix);
-        base.Render();
-        foreach (var entity in Entities)
-            if (entity.Visible)
-                entity.Render();
+        foreach (var renderer in Renderers)
+            if (renderer.Visible && renderer is not HiresRenderer)
+                renderer.Render(this);
         Draw.SpriteBatch.End();
+        foreach (var renderer in Renderers)
+            if (renderer.Visible && renderer is HiresRenderer)
+                renderer.Render(this);
     }
 }
 
@@ -47,7 +51,7 @@ public class MenuButton(string name, Vector2 target, Vector2 tweenFrom)
     public void Render() => icon.DrawCentered(Position, Color.White);
 }
 
-public class OuiMainMenu : Entity
+public class OuiMainMenu : HudEntity
 {
     public List<MenuButton> Buttons = [new("climb", new(400, 480), new(-400, 480)), new("options", new(400, 600), new(-400, 600))];
 
@@ -56,7 +60,7 @@ public class OuiMainMenu : Entity
 }
 
 /// <summary>Render is the loader's version around the game's orig_Render; fades 1920 wide or more cover the screen.</summary>
-public class OuiTitleScreen : Entity
+public class OuiTitleScreen : HudEntity
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Render()

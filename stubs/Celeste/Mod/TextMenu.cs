@@ -7,7 +7,7 @@ using Monocle;
 
 namespace Celeste
 {
-    public class TextMenu : Entity
+    public class TextMenu : HudEntity
     {
         public List<Item> Items = [];
         public int Selection = -1;
