@@ -1,458 +1,291 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
+using Celeste.Mod.UI;
 using Microsoft.Xna.Framework;
-using Mono.Cecil.Cil;
 using Monocle;
-using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 
 namespace Celeste.Mod.UltrawideToggle;
 
-internal sealed class BlackholeBackgroundHooks : IDisposable
+public sealed class UltrawideModule : EverestModule
 {
-    private const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-    private static readonly System.Reflection.FieldInfo Buffer = typeof(BlackholeBG).GetField("buffer", All)!;
-    private static readonly System.Reflection.FieldInfo Center = typeof(BlackholeBG).GetField("center", All)!;
+    public static UltrawideModule Instance { get; private set; }
+    public static UltrawideSettings Settings => (UltrawideSettings)Instance._Settings;
+    public override Type SettingsType => typeof(UltrawideSettings);
+    internal RenderController Renderer { get; private set; }
+    private RenderHooks renderHooks;
+    private EntityBoundsHooks entityHooks;
+    private InterfaceRenderHooks interfaceHooks;
+    private BlackholeBackgroundHooks backgroundHooks;
+    private HazardVisualHooks hazardVisualHooks;
+    private VanillaEffectHooks vanillaEffectHooks;
+    private Hook subHudHook;
 
-    private readonly RenderController controller;
-    private readonly Func<VirtualRenderTarget?, int, VirtualRenderTarget> allocate;
-    private readonly Action<VirtualRenderTarget> release;
-    private readonly Hook hook;
-    private readonly ConditionalWeakTable<BlackholeBG, object> backgrounds = [];
-
-    internal BlackholeBackgroundHooks(RenderController controller,
-        Func<VirtualRenderTarget?, int, VirtualRenderTarget>? allocate = null, Action<VirtualRenderTarget>? release = null)
+    public UltrawideModule()
     {
-        this.controller = controller;
-        this.allocate = allocate ?? ((previous, width) => VirtualContent.CreateRenderTarget("Black Hole", width, 180, previous?.Depth ?? false, previous?.Preserve ?? true, previous?.MultiSampleCount ?? 0));
-        this.release = release ?? (target => target.Dispose());
-        hook = new Hook(typeof(BlackholeBG).GetMethod("BeforeRender", All)!,
-            new Action<Action<BlackholeBG, Scene>, BlackholeBG, Scene>(RenderToBuffer));
+        Instance = this;
     }
 
-    internal void RenderToBuffer(Action<BlackholeBG, Scene> original, BlackholeBG background, Scene scene)
+    public override void LoadSettings()
     {
-        // Registering the background lets Dispose shrink its buffer back; the weak table does not
-        // keep it alive.
-        backgrounds.GetValue(background, _ => new object());
-        EnsureBuffer(background, controller.BufferWidth);
-        var center = (Vector2)Center.GetValue(background)!;
+        base.LoadSettings();
+        Settings.MigrateLegacySettings();
+    }
+
+    public override void Load()
+    {
+        Renderer = new RenderController();
         try
         {
-            // The center is shifted right by SideExtension so the hole stays centered in the
-            // widened buffer; the finally block puts it back even if the original throws.
-            Center.SetValue(background, center + new Vector2((float)controller.Geometry.SideExtension, 0));
-            original(background, scene);
+            renderHooks = new RenderHooks(Renderer);
+            entityHooks = new EntityBoundsHooks(Renderer);
+            interfaceHooks = new InterfaceRenderHooks(Renderer);
+            backgroundHooks = new BlackholeBackgroundHooks(Renderer);
+            hazardVisualHooks = new HazardVisualHooks(Renderer);
+            vanillaEffectHooks = new VanillaEffectHooks(Renderer);
+            // If any hook below throws, the catch removes whatever was attached before rethrowing.
+            On.Monocle.Engine.RenderCore += Render;
+            On.Monocle.Engine.Update += Update;
+            On.Celeste.HiresRenderer.Render += RenderHires;
+            On.Celeste.LevelExit.Begin += BeginExit;
+            On.Celeste.Level.Update += UpdateLevel;
+            subHudHook = new Hook(
+                typeof(SubHudRenderer).GetMethod("Render"),
+                new Action<Action<SubHudRenderer, Scene>, SubHudRenderer, Scene>(RenderSubHud));
+            Logger.Log(
+                "UltrawideToggle",
+                "Loaded vanilla visibility fixes and ultrawide Mirror Mode support.");
         }
-        finally
+        catch (Exception exc)
         {
-            Center.SetValue(background, center);
-        }
-    }
-
-    private void EnsureBuffer(BlackholeBG background, int width)
-    {
-        var old = (VirtualRenderTarget?)Buffer.GetValue(background);
-        if (old is null || old.IsDisposed || old.Width != width || old.Height != 180)
-        {
-            // The replacement is allocated from the old target's settings and stored before the
-            // old one is released, so the field never points at a disposed target.
-            var replacement = allocate(old, width);
-            Buffer.SetValue(background, replacement);
-            if (old is not null)
-                release(old);
-        }
-    }
-
-    public void Dispose()
-    {
-        hook.Dispose();
-        foreach (var background in backgrounds)
-        {
-            var buffer = (VirtualRenderTarget?)Buffer.GetValue(background.Key);
-            // After unhooking, widened buffers are shrunk back to 320.
-            if (buffer is not null && !buffer.IsDisposed && buffer.Width != 320)
-                EnsureBuffer(background.Key, 320);
-        }
-
-        backgrounds.Clear();
-    }
-}
-
-internal static class BoundaryColors
-{
-    internal static readonly BoundaryColorPreset[] Choices = Enum.GetValues<BoundaryColorPreset>();
-
-    internal static Color Resolve(BoundaryColorPreset preset) => preset switch
-    {
-        BoundaryColorPreset.Yellow => Color.Yellow,
-        BoundaryColorPreset.White => Color.White,
-        BoundaryColorPreset.Black => Color.Black,
-        BoundaryColorPreset.Cyan => Color.Cyan,
-        BoundaryColorPreset.Magenta => Color.Magenta,
-        _ => Color.Transparent,
-    };
-}
-
-internal static class BoundaryAppearance
-{
-    internal static readonly int[] Thicknesses = [1, 2, 3, 4, 6, 8, 12];
-    /// <summary>
-    /// Off is excluded so the color slider cannot pick it; a stored Off starts the slider at the
-    /// first color.
-    /// </summary>
-    internal static readonly BoundaryColorPreset[] Colors = [.. BoundaryColors.Choices.Where(color => color != BoundaryColorPreset.Off)];
-
-    internal static int NormalizeThickness(int value)
-        => Thicknesses.MinBy(choice => Math.Abs((long)value - choice));
-
-    internal static Color OutlineColor(BoundaryOutlinePreset preset, Color border) => preset switch
-    {
-        BoundaryOutlinePreset.Black => Color.Black,
-        BoundaryOutlinePreset.White => Color.White,
-        BoundaryOutlinePreset.Auto => border.R * 299 + border.G * 587 + border.B * 114 >= 128000 ? Color.Black : Color.White,
-        _ => Color.Transparent,
-    };
-}
-
-internal static class BoundaryMenu
-{
-    private sealed class BoundarySection : TextMenuExt.SubMenu
-    {
-        public BoundarySection() : base("16:9 Boundary", false)
-        {
-        }
-
-        public override void Render(Vector2 position, bool highlighted)
-        {
-            // Passing highlighted && !Focused keeps the header from drawing as highlighted while
-            // its own items are open.
-            base.Render(position, highlighted && !Focused);
-        }
-    }
-
-    internal static void PatchArrow(ILContext il)
-    {
-        var cursor = new ILCursor(il);
-        if (!cursor.TryGotoNext(MoveType.After, instruction => instruction.MatchLdfld<TextMenuExt.SubMenu>("Focused")))
-            throw new InvalidOperationException("Submenu arrow focus site changed");
-        cursor.Emit(OpCodes.Ldarg_0);
-        cursor.Emit(OpCodes.Ldarg_2);
-        // The match leaves the Focused value on the stack; this and the method's second argument
-        // are pushed after it so the delegate gets them in that order and substitutes that
-        // argument only for a BoundarySection.
-        cursor.EmitDelegate((bool focused, TextMenuExt.SubMenu menu, bool selected)
-            => menu is BoundarySection ? selected : focused);
-    }
-
-    internal static TextMenuExt.SubMenu Create(UltrawideSettings settings)
-    {
-        var section = new BoundarySection();
-        section.Add(new TextMenu.OnOff("Enabled", settings.BoundaryEnabled)
-            .Change(value => settings.BoundaryEnabled = value));
-        section.Add(new TextMenu.Slider("Color", index => BoundaryAppearance.Colors[index].ToString(),
-            0, BoundaryAppearance.Colors.Length - 1, Math.Max(0, Array.IndexOf(BoundaryAppearance.Colors, settings.BoundaryColor)))
-            .Change(index => settings.BoundaryColor = BoundaryAppearance.Colors[index]));
-        section.Add(new TextMenu.Slider("Thickness", index => $"{BoundaryAppearance.Thicknesses[index]} px",
-            0, BoundaryAppearance.Thicknesses.Length - 1, Array.IndexOf(BoundaryAppearance.Thicknesses, settings.BoundaryThickness))
-            .Change(index => settings.BoundaryThickness = BoundaryAppearance.Thicknesses[index]));
-        section.Add(new TextMenu.Slider("Outline", index => ((BoundaryOutlinePreset)index).ToString(),
-            0, 3, (int)settings.BoundaryOutline)
-            .Change(index => settings.BoundaryOutline = (BoundaryOutlinePreset)index));
-        // Indices 1 to 4 give 25% to 100%. A stored value is truncated, so 60 shows as 50%.
-        section.Add(new TextMenu.Slider("Opacity", index => $"{index * 25}%",
-            1, 4, settings.BoundaryOpacity / 25)
-            .Change(index => settings.BoundaryOpacity = index * 25));
-        section.Add(new TextMenu.Slider("Border Style", index => index == 2 ? "Corners Only" : ((BoundaryStylePreset)index).ToString(),
-            0, 2, (int)settings.BoundaryStyle)
-            .Change(index => settings.BoundaryStyle = (BoundaryStylePreset)index));
-        section.Add(new TextMenu.Slider("Dim Outside 16:9", index => $"{index * 10}%", 0, 10, settings.BoundaryDim / 10)
-            .Change(index => settings.BoundaryDim = index * 10));
-        return section;
-    }
-}
-
-internal static class BoundaryOverlay
-{
-    private const float Height = 1080;
-    private const float ReferenceWidth = 1920;
-    private const float DashLength = 24;
-    private const float DashPeriod = 40;
-    private const float CornerLength = 72;
-
-    internal static void Draw(ViewGeometry geometry, UltrawideSettings settings, Action<float, float, float, float, Color> draw)
-    {
-        // A width of 320 means there is nothing outside 16:9 to mark.
-        if (!settings.BoundaryEnabled || geometry.Width <= 320)
-            return;
-
-        // SideExtension is in 320x180 units; times 6 gives 1920x1080 overlay units. An extension
-        // of 40 puts the line at 240 and the right edge at 2160.
-        float left = MathF.Floor((float)geometry.SideExtension * 6);
-
-        float right = left + ReferenceWidth;
-        if (settings.BoundaryDim > 0)
-        {
-            var dim = Color.Black * (settings.BoundaryDim / 100f);
-            draw(0, 0, left, Height, dim);
-            draw(right, 0, left, Height, dim);
-        }
-
-        var border = BoundaryColors.Resolve(settings.BoundaryColor);
-        var outline = BoundaryAppearance.OutlineColor(settings.BoundaryOutline, border);
-        float opacity = settings.BoundaryOpacity / 100f;
-        bool ringed = outline.A != 0;
-        float thickness = settings.BoundaryThickness;
-        // With an outline, 1 px rings sit on both sides of the border, so the frame grows by
-        // thickness + 2. outerLeft pushes it outward so its inner edge stays on the 16:9 line.
-        float total = thickness + (ringed ? 2 : 0);
-        float outerLeft = left - total;
-        float outerWidth = ReferenceWidth + 2 * total;
-
-        void clip(float start, float end, float clipStart, float clipEnd, Action<float, float> segment)
-        {
-            start = Math.Max(start, clipStart);
-            end = Math.Min(end, clipEnd);
-            if (end > start)
-                segment(start, end - start);
-        }
-
-        void band(float length, float clipStart, float clipEnd, Action<float, float> segment)
-        {
-            if (settings.BoundaryStyle == BoundaryStylePreset.Solid)
-            {
-                clip(0, length, clipStart, clipEnd, segment);
-                return;
-            }
-
-            if (settings.BoundaryStyle == BoundaryStylePreset.CornersOnly)
-            {
-                // Capped at half the length so the two corner pieces never overlap.
-                float cornerLength = Math.Min(CornerLength, length / 2);
-                clip(0, cornerLength, clipStart, clipEnd, segment);
-                clip(length - cornerLength, length, clipStart, clipEnd, segment);
-                return;
-            }
-
-            // Count is round((length + 16) / 40), at least 2, and dashes run from 0 to length - 24
-            // so both ends get one. For 1080: 1096 / 40 = 27.4, so 27 dashes about 40.6 apart.
-            int count = Math.Max(2, (int)MathF.Round((length + DashPeriod - DashLength) / DashPeriod));
-            for (int index = 0; index < count; index++)
-            {
-                float position = MathF.Round(index * (length - DashLength) / (count - 1));
-                clip(position, position + DashLength, clipStart, clipEnd, segment);
-            }
-        }
-
-        void rectangle(float inset, float width, Color color)
-        {
-            band(Height, inset, Height - inset, (start, length) =>
-            {
-                draw(outerLeft + inset, start, width, length, color);
-                draw(right + total - inset - width, start, width, length, color);
-            });
-            // The top and bottom spans are clipped between the side bars so translucent corners
-            // are not drawn twice.
-            band(outerWidth, inset + width, outerWidth - inset - width, (start, length) =>
-            {
-                draw(outerLeft + start, inset, length, width, color);
-                draw(outerLeft + start, Height - inset - width, length, width, color);
-            });
-        }
-
-        if (ringed)
-        {
-            rectangle(0, 1, outline * opacity);
-            rectangle(1, thickness, border * opacity);
-            rectangle(1 + thickness, 1, outline * opacity);
-        }
-        else
-        {
-            rectangle(0, thickness, border * opacity);
-        }
-    }
-}
-
-internal sealed class EntityBoundsHooks : IDisposable
-{
-    private readonly RenderController renderer;
-    private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-    private sealed class Policy
-    {
-        /// <summary>
-        /// Original = true means the unpatched edges: Extension returns 0.
-        /// </summary>
-        public bool Original = true;
-    }
-    private readonly ConditionalWeakTable<Entity, Policy> policies = [];
-    private readonly ConditionalWeakTable<object, Level> skippedBirdZooms = [];
-    private readonly List<ILHook> hooks = [];
-
-    public EntityBoundsHooks(RenderController renderer)
-    {
-        this.renderer = renderer;
-        try
-        {
-            On.Celeste.Snowball.ResetPosition += ResetSnowball;
-            On.Celeste.AngryOshiro.Added += AddOshiro;
-            On.Celeste.FinalBossShot.Added += AddShot;
-            PatchEdges(typeof(Snowball), "ResetPosition", 1, 0);
-            PatchEdges(typeof(Snowball), "Update", 0, 1);
-            PatchEdges(typeof(AngryOshiro), "Added", 0, 1);
-            PatchEdges(typeof(AngryOshiro), "ChaseUpdate", 0, 1);
-            PatchEdges(typeof(AngryOshiro), "ChargeUpUpdate", 0, 1);
-            PatchEdges(typeof(AngryOshiro), "AttackUpdate", 1, 1);
-            PatchEdges(typeof(AngryOshiro), "HurtUpdate", 0, 1);
-
-            hooks.Add(new ILHook(typeof(FinalBossShot).GetMethod("Update", All)!, il =>
-            {
-                var cursor = new ILCursor(il);
-                int sites = 0;
-                while (cursor.TryGotoNext(MoveType.Before,
-                    instruction => instruction.MatchCallvirt<Level>(nameof(Level.IsInCamera))))
-                {
-                    // The stack already holds the Level, point and padding; this is appended so
-                    // the shot's own policy decides. Exactly one call site is expected.
-                    cursor.Remove();
-                    cursor.Emit(OpCodes.Ldarg_0);
-                    cursor.EmitDelegate<Func<Level, Vector2, float, FinalBossShot, bool>>(CheckShotVisibility);
-                    sites++;
-                }
-
-                if (sites != 1)
-                    throw new InvalidOperationException("Boss-shot visibility shape changed");
-            }));
-
-            PatchBirdZoom();
-        }
-        catch
-        {
-            // A failure partway through removes whatever was already applied before rethrowing.
-            Dispose();
+            // Fields not yet assigned are still null; Unload tolerates that through the
+            // null-conditional calls.
+            Unload();
+            Logger.LogDetailed(exc);
             throw;
         }
     }
 
-    private void ResetSnowball(On.Celeste.Snowball.orig_ResetPosition orig, Snowball snowball)
+    public override void Unload()
     {
-        // The policy is set before orig runs because ResetPosition itself reads a patched camera
-        // edge; the same ordering holds for Oshiro's Added. It is captured per reset or add, so
-        // changing the setting only affects entities from then on.
-        policies.GetValue(snowball, _ => new Policy()).Original = UltrawideModule.Settings.PreserveSnowballs;
-        orig(snowball);
+        On.Monocle.Engine.RenderCore -= Render;
+        On.Monocle.Engine.Update -= Update;
+        On.Celeste.HiresRenderer.Render -= RenderHires;
+        On.Celeste.LevelExit.Begin -= BeginExit;
+        On.Celeste.Level.Update -= UpdateLevel;
+        subHudHook?.Dispose();
+        vanillaEffectHooks?.Dispose();
+        hazardVisualHooks?.Dispose();
+        entityHooks?.Dispose();
+        backgroundHooks?.Dispose();
+        interfaceHooks?.Dispose();
+        renderHooks?.Dispose();
+        // Disposed last because every hook object was built with it.
+        Renderer?.Dispose();
     }
 
-    private void AddOshiro(On.Celeste.AngryOshiro.orig_Added orig, AngryOshiro oshiro, Scene scene)
+    private void Update(On.Monocle.Engine.orig_Update orig, Engine engine, GameTime time)
     {
-        policies.GetValue(oshiro, _ => new Policy()).Original = UltrawideModule.Settings.PreserveOshiro;
-        orig(oshiro, scene);
-    }
+        // Runs after the frame's update, so hotkeys act only in an unpaused, unfrozen level.
+        orig(engine, time);
 
-    private void AddShot(On.Celeste.FinalBossShot.orig_Added orig, FinalBossShot shot, Scene scene)
-    {
-        policies.GetValue(shot, _ => new Policy()).Original = UltrawideModule.Settings.PreserveBossShots;
-        orig(shot, scene);
-    }
-
-    private float Extension(Entity entity)
-    {
-        // Entities that never went through the Added or Reset hooks have no policy and get no
-        // extension.
-        if (!policies.TryGetValue(entity, out var policy) || policy.Original || Engine.Scene is not Level level)
-            return 0;
-        return (float)renderer.SelectGeometry(level).SideExtension;
-    }
-
-    private void PatchEdges(Type type, string method, int expectedRight, int expectedLeft)
-    {
-        hooks.Add(new ILHook(type.GetMethod(method, All)!, il =>
+        if (Engine.Scene is not Level level || level.Paused || level.Frozen)
         {
-            int right = 0;
-            int left = 0;
-            var cursor = new ILCursor(il);
-            while (cursor.TryGotoNext(MoveType.Before,
-                instruction => instruction.MatchCallvirt<Camera>("get_Right") || instruction.MatchCallvirt<Camera>("get_Left")))
+            return;
+        }
+
+        // The first pressed binding in this order wins; at most one view change per frame.
+        if (Settings.View16x9.Pressed)
+        {
+            // Null selects Original16x9 in SelectView.
+            Settings.SelectView(null);
+        }
+        else if (Settings.ViewAuto.Pressed)
+        {
+            Settings.SelectView(AspectPreset.Auto);
+        }
+        else if (Settings.View21x9.Pressed)
+        {
+            Settings.SelectView(AspectPreset.Ratio21x9);
+        }
+        else if (Settings.View32x9.Pressed)
+        {
+            Settings.SelectView(AspectPreset.Ratio32x9);
+        }
+        else if (Settings.View48x9.Pressed)
+        {
+            Settings.SelectView(AspectPreset.Ratio48x9);
+        }
+        else
+        {
+            // Nothing pressed, so settings are not saved this frame.
+            return;
+        }
+        SaveSettings();
+    }
+
+    private void Render(On.Monocle.Engine.orig_RenderCore orig, Engine engine)
+    {
+        Renderer.Render(() => orig(engine));
+    }
+
+    private void RenderHires(On.Celeste.HiresRenderer.orig_Render orig, HiresRenderer renderer, Scene scene)
+    {
+        Renderer.RenderCenteredHud(() => orig(renderer, scene));
+    }
+
+    private void BeginExit(On.Celeste.LevelExit.orig_Begin orig, LevelExit exit)
+    {
+        // Runs before the game's own exit logic starts.
+        Renderer.BeginMenuExit(exit);
+        orig(exit);
+    }
+
+    private void UpdateLevel(On.Celeste.Level.orig_Update orig, Level level)
+    {
+        orig(level);
+        // orig may have switched scenes; sprites are prepared only for the level still active.
+        if (Engine.Scene == level)
+        {
+            Renderer.PrepareSpinnerSprites(level);
+        }
+    }
+
+    private void RenderSubHud(Action<SubHudRenderer, Scene> orig, SubHudRenderer renderer, Scene scene)
+    {
+        Renderer.RenderCenteredHud(() => orig(renderer, scene));
+    }
+
+    public override void CreateModMenuSection(
+        TextMenu menu,
+        bool inGame,
+        FMOD.Studio.EventInstance snapshot)
+    {
+        menu.Add(new TextMenu.SubHeader("Ultrawide Toggle"));
+
+        AddAspectSlider(
+            menu,
+            "Gameplay Aspect Ratio",
+            AspectPresets.Menus,
+            Settings.GameplayAspect,
+            value => Settings.GameplayAspect = value);
+        AddAspectSlider(
+            menu,
+            "Main Menu Aspect Ratio",
+            AspectPresets.Menus,
+            Settings.MenuAspect,
+            value => Settings.MenuAspect = value);
+        menu.Add(BoundaryMenu.Create(Settings));
+
+        var snowballs = new TextMenu.OnOff(
+            "Original Snowball Boundary",
+            Settings.PreserveSnowballs);
+        var oshiro = new TextMenu.OnOff(
+            "Original Oshiro Boundary",
+            Settings.PreserveOshiro);
+        var shots = new TextMenu.OnOff(
+            "Original Badeline Projectile Boundary",
+            Settings.PreserveBossShots);
+        var bird = new TextMenu.OnOff(
+            "Farewell Bird Fix",
+            Settings.SkipFarewellBirdZoom);
+        // The button is added above the toggles but needs them already built, so it can reset
+        // their displayed state.
+        menu.Add(new TextMenu.Button("Restore Original Entity Rules")
+            .Pressed(() =>
             {
-                // isRight is declared inside the loop, so each emitted delegate captures its own
-                // value.
-                bool isRight = cursor.Next!.MatchCallvirt<Camera>("get_Right");
-                if (isRight) right++;
-                else left++;
+                RestoreEntityRules(Settings, snowballs, oshiro, shots, bird);
+                SaveSettings();
+            }));
+        menu.Add(snowballs.Change(value => Settings.PreserveSnowballs = value));
+        menu.Add(oshiro.Change(value => Settings.PreserveOshiro = value));
+        menu.Add(shots.Change(value => Settings.PreserveBossShots = value));
+        menu.Add(bird.Change(value => Settings.SkipFarewellBirdZoom = value));
 
-                cursor.Remove();
-                cursor.Emit(OpCodes.Ldarg_0);
-                cursor.EmitDelegate((Camera camera, Entity entity)
-                    => isRight ? camera.Right + Extension(entity) : camera.Left - Extension(entity));
-            }
-
-            // The per-method counts make a changed game method fail when hooked instead of
-            // widening the wrong reads.
-            if (right != expectedRight || left != expectedLeft)
-                throw new InvalidOperationException($"{type.Name}.{method} edge shape changed");
-        }));
-    }
-
-    private bool CheckShotVisibility(Level level, Vector2 point, float padding, FinalBossShot shot)
-    {
-        float extension = Extension(shot);
-        if (extension == 0)
-            return level.IsInCamera(point, padding);
-        // This is the 320x180 camera view, widened only horizontally.
-        return point.X >= level.Camera.X - extension - padding && point.X <= level.Camera.X + 320 + extension + padding &&
-            point.Y >= level.Camera.Y - padding && point.Y <= level.Camera.Y + 180 + padding;
-    }
-
-    private void PatchBirdZoom()
-    {
-        var method = typeof(FlingBird).GetMethod("DoFlingRoutine", All)!;
-        // DoFlingRoutine is an iterator, so its body, including the ZoomTo call, runs in the state
-        // machine's MoveNext.
-        var state = method.GetCustomAttribute<IteratorStateMachineAttribute>()!.StateMachineType;
-        hooks.Add(new ILHook(state.GetMethod("MoveNext", All)!, il =>
+        if (Engine.Scene is Level level)
         {
-            var cursor = new ILCursor(il);
-            if (!cursor.TryGotoNext(MoveType.After, instruction => instruction.MatchCallvirt<Level>(nameof(Level.ZoomTo))))
-                throw new InvalidOperationException("Farewell bird zoom-in site changed");
-            cursor.Emit(OpCodes.Ldarg_0);
-            // The IEnumerator returned by ZoomTo is passed with the state machine instance;
-            // swapping in an empty enumerator makes that yield finish at once.
-            cursor.EmitDelegate<Func<IEnumerator, object, IEnumerator>>(BirdZoomIn);
+            string room = RoomKey(level);
+            // Keyed per map, side and room. HashSet makes a repeated Add or a Remove of an absent
+            // key a no-op.
+            menu.Add(
+                new TextMenu.OnOff(
+                    "Always Use 16:9 in This Room",
+                    Settings.OriginalViewRooms.Contains(room))
+                    .Change(value =>
+                    {
+                        if (value)
+                        {
+                            Settings.OriginalViewRooms.Add(room);
+                        }
+                        else
+                        {
+                            Settings.OriginalViewRooms.Remove(room);
+                        }
+                    }));
+        }
 
-            if (!cursor.TryGotoNext(MoveType.After, instruction => instruction.MatchCallvirt<Level>(nameof(Level.ZoomBack))))
-                throw new InvalidOperationException("Farewell bird zoom-out site changed");
-            cursor.Emit(OpCodes.Ldarg_0);
-            cursor.EmitDelegate<Func<IEnumerator, object, IEnumerator>>(BirdZoomOut);
-        }));
+        menu.Add(new TextMenu.Button("Keyboard Config")
+            .Pressed(() => OpenViewBindings(menu, false)));
+        menu.Add(new TextMenu.Button("Controller Config")
+            .Pressed(() => OpenViewBindings(menu, true)));
     }
 
-    private IEnumerator BirdZoomIn(IEnumerator zoom, object fling)
+    private static void AddAspectSlider(
+        TextMenu menu,
+        string label,
+        AspectPreset[] choices,
+        AspectPreset current,
+        Action<AspectPreset> changed)
     {
-        if (!UltrawideModule.Settings.SkipFarewellBirdZoom || Engine.Scene is not Level level ||
-            level.Session.Area.ID != 10 || renderer.SelectGeometry(level).Width <= 320)
-            return zoom;
-        // Keyed by routine instance so ZoomBack is skipped only where this routine's zoom-in was
-        // skipped; Remove succeeds once per entry.
-        skippedBirdZooms.Add(fling, level);
-        return Array.Empty<object>().GetEnumerator();
+        // IndexOf returns -1 for a value not among the choices; that falls back to the first
+        // choice.
+        int index = Math.Max(0, Array.IndexOf(choices, AspectPresets.Normalize(current)));
+        menu.Add(
+            new TextMenu.Slider(label, value => AspectPresets.Label(choices[value]), 0, choices.Length - 1, index)
+                .Change(value => changed(choices[value])));
     }
 
-    private IEnumerator BirdZoomOut(IEnumerator zoom, object fling)
+    private void OpenViewBindings(TextMenu parent, bool controller)
     {
-        return skippedBirdZooms.Remove(fling) ? Array.Empty<object>().GetEnumerator() : zoom;
+        // The parent menu takes no input while the binding screen is open and gets focus back when
+        // it closes.
+        parent.Focused = false;
+        TextMenu ui = controller
+            ? new ModuleSettingsButtonConfigUI(this)
+            : new ModuleSettingsKeyboardConfigUI(this);
+        ui.OnClose = () =>
+        {
+            parent.Focused = true;
+            SaveSettings();
+        };
+        Engine.Scene.Add(ui);
+        // Flushes pending entity additions at the end of this frame so the new UI joins the entity
+        // list without waiting for the next list update.
+        Engine.Scene.OnEndOfFrame += () => Engine.Scene.Entities.UpdateLists();
     }
 
-    public void Dispose()
+    internal static void RestoreEntityRules(
+        UltrawideSettings settings,
+        TextMenu.OnOff snowballs,
+        TextMenu.OnOff oshiro,
+        TextMenu.OnOff shots,
+        TextMenu.OnOff bird)
     {
-        On.Celeste.Snowball.ResetPosition -= ResetSnowball;
-        On.Celeste.AngryOshiro.Added -= AddOshiro;
-        On.Celeste.FinalBossShot.Added -= AddShot;
-        // Hooks are removed in reverse order of creation.
-        for (int index = hooks.Count - 1; index >= 0; index--)
-            hooks[index].Dispose();
-        hooks.Clear();
+        settings.PreserveSnowballs = true;
+        settings.PreserveOshiro = true;
+        settings.PreserveBossShots = true;
+        settings.SkipFarewellBirdZoom = false;
+        // On an OnOff, Index 1 shows On and 0 shows Off. The settings are also assigned directly,
+        // so the stored values and the toggles agree.
+        snowballs.Index = 1;
+        oshiro.Index = 1;
+        shots.Index = 1;
+        bird.Index = 0;
+    }
+
+    internal static string RoomKey(Level level)
+    {
+        // Shape: "<SID>|<Mode>|<room>", e.g. "sid|Normal|a-00".
+        return $"{level.Session.Area.GetSID()}|{level.Session.Area.Mode}|{level.Session.Level}";
     }
 }
