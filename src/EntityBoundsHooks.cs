@@ -13,7 +13,7 @@ namespace Celeste.Mod.UltrawideToggle;
 
 internal sealed class EntityBoundsHooks : IDisposable
 {
-    private readonly RenderController renderer;
+    private readonly RenderController controller;
     private const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
     private sealed class Policy
     {
@@ -26,9 +26,9 @@ internal sealed class EntityBoundsHooks : IDisposable
     private readonly ConditionalWeakTable<object, Level> skippedBirdZooms = [];
     private readonly List<ILHook> hooks = [];
 
-    public EntityBoundsHooks(RenderController renderer)
+    public EntityBoundsHooks(RenderController controller)
     {
-        this.renderer = renderer;
+        this.controller = controller;
         try
         {
             On.Celeste.Snowball.ResetPosition += ResetSnowball;
@@ -98,7 +98,7 @@ internal sealed class EntityBoundsHooks : IDisposable
         // extension.
         if (!policies.TryGetValue(entity, out var policy) || policy.Original || Engine.Scene is not Level level)
             return 0;
-        return (float)renderer.SelectGeometry(level).SideExtension;
+        return (float)controller.SelectGeometry(level).SideExtension;
     }
 
     private void PatchEdges(Type type, string method, int expectedRight, int expectedLeft)
@@ -166,7 +166,7 @@ internal sealed class EntityBoundsHooks : IDisposable
     private IEnumerator BirdZoomIn(IEnumerator zoom, object fling)
     {
         if (!UltrawideModule.Settings.SkipFarewellBirdZoom || Engine.Scene is not Level level ||
-            level.Session.Area.ID != 10 || renderer.SelectGeometry(level).Width <= 320)
+            level.Session.Area.ID != 10 || controller.SelectGeometry(level).Width <= 320)
             return zoom;
         // Keyed by routine instance so ZoomBack is skipped only where this routine's zoom-in was
         // skipped; Remove succeeds once per entry.

@@ -44,7 +44,7 @@ internal static class GameplayBufferResize {
             throw new ArgumentOutOfRangeException(nameof(width));
 
         // Index of the last fully swapped replacement; rollback walks back from here.
-        int owner = -1;
+        int lastSwapped = -1;
         var owners = (List<VirtualRenderTarget>?) OwnersField.GetValue(null);
         var replacements = new List<Replacement>();
         try {
@@ -73,10 +73,10 @@ internal static class GameplayBufferResize {
             foreach (var replacement in replacements) {
                 replacement.Slot.Field.SetValue(null, replacement.Next);
                 owners![replacement.OwnerIndex] = replacement.Next;
-                owner++;
+                lastSwapped++;
             }
         } catch {
-            for (int index = owner; index >= 0; index--) {
+            for (int index = lastSwapped; index >= 0; index--) {
                 var replacement = replacements[index];
                 replacement.Slot.Field.SetValue(null, replacement.Previous);
                 owners![replacement.OwnerIndex] = replacement.Previous;

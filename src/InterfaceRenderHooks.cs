@@ -212,9 +212,9 @@ namespace Celeste.Mod.UltrawideToggle
 
                 // This is the compiler-generated state machine behind the Routine iterator.
                 // Exactly one such nested type must exist.
-                Type exit = typeof(LevelExit).GetNestedTypes(All).Single(type => type.Name.StartsWith("<Routine>"));
-                FieldInfo owner = exit.GetField("<>4__this", All);
-                hooks.Add(new ILHook(exit.GetMethod("MoveNext", All)!, il =>
+                Type routine = typeof(LevelExit).GetNestedTypes(All).Single(type => type.Name.StartsWith("<Routine>"));
+                FieldInfo owner = routine.GetField("<>4__this", All);
+                hooks.Add(new ILHook(routine.GetMethod("MoveNext", All)!, il =>
                 {
                     ILCursor cursor = new ILCursor(il);
                     int patched = 0;
@@ -319,7 +319,7 @@ namespace Celeste.Mod.UltrawideToggle
                 return;
             }
 
-            System.Collections.Generic.List<MenuButton> buttons = menu.Buttons;
+            List<MenuButton> buttons = menu.Buttons;
             Vector2[] stored = new Vector2[buttons.Count];
             for (int i = 0; i < buttons.Count; i++)
                 stored[i] = buttons[i].Position;
