@@ -10,8 +10,8 @@ namespace Celeste.Mod.UltrawideToggle;
 internal sealed class BlackholeBackgroundHooks : IDisposable
 {
     private const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-    private static readonly System.Reflection.FieldInfo Buffer = typeof(BlackholeBG).GetField("buffer", All)!;
-    private static readonly System.Reflection.FieldInfo Center = typeof(BlackholeBG).GetField("center", All)!;
+    private static readonly FieldInfo Buffer = typeof(BlackholeBG).GetField("buffer", All)!;
+    private static readonly FieldInfo Center = typeof(BlackholeBG).GetField("center", All)!;
 
     private readonly RenderController controller;
     private readonly Func<VirtualRenderTarget?, int, VirtualRenderTarget> allocate;

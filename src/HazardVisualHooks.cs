@@ -216,9 +216,9 @@ internal sealed class HazardVisualHooks : IDisposable {
         On.Celeste.LavaRect.Update -= UpdateLava;
         On.Celeste.LavaRect.Render -= RenderLava;
         // Hooks are removed in reverse order of attachment.
-        for (int index = this.hooks.Count - 1; index >= 0; index--)
-            this.hooks[index].Dispose();
-        this.hooks.Clear();
+        for (int index = hooks.Count - 1; index >= 0; index--)
+            hooks[index].Dispose();
+        hooks.Clear();
         previews.Clear();
         lavaPreviews.Clear();
     }

@@ -30,7 +30,7 @@ internal sealed class RenderController : IDisposable {
     public bool RenderingWide => rendering && VisualWidth > 320;
     public bool RenderingWideLevel => RenderingWide && Engine.Scene is Level;
     public float HudLeftOffset =>
-        RenderingWide && Engine.Scene is Level
+        RenderingWideLevel
             ? -(float)Geometry.SideExtension * 6f : 0;
     public float OutputWidth => outputWidth;
 
@@ -44,7 +44,7 @@ internal sealed class RenderController : IDisposable {
         lastRenderedScene=current;
         // The transition advances after the frame is drawn. Clamping the delta to 0.1s stops one
         // long frame from jumping most of the 0.35s ease.
-        if (exitOwner==current) AfterExitFrame(Math.Clamp((double)Engine.RawDeltaTime,0,.1));
+        if (exitOwner==current) AfterExitFrame(Math.Clamp(Engine.RawDeltaTime,0,.1));
     }
 
     private void RenderFrame(Action original) {
@@ -132,8 +132,7 @@ internal sealed class RenderController : IDisposable {
     }
 
     internal void PrepareSpinnerSprites(Level level) {
-        ViewGeometry g=SelectGeometry(level);
-        spinnerVisuals.Prepare(level.Tracker.GetEntities<CrystalStaticSpinner>(),level.Camera.Position,g);
+        spinnerVisuals.Prepare(level.Tracker.GetEntities<CrystalStaticSpinner>(),level.Camera.Position,SelectGeometry(level));
     }
     internal static bool UsesMenuAspect(Scene? scene) =>
         scene is GameLoader or OverworldLoader or Overworld || (scene is LevelExit exit &&

@@ -62,7 +62,7 @@ public sealed class UltrawideSettings : EverestModuleSettings
         set
         {
             // Undefined enum values fall back to the default member.
-            boundaryColor = System.Enum.IsDefined(value) ? value : default;
+            boundaryColor = Enum.IsDefined(value) ? value : default;
             hasBoundaryColor = true;
         }
     }
@@ -87,7 +87,7 @@ public sealed class UltrawideSettings : EverestModuleSettings
     {
         get => boundaryOutline;
         // An undefined value becomes Black, not the field's initial Auto.
-        set => boundaryOutline = System.Enum.IsDefined(value) ? value : BoundaryOutlinePreset.Black;
+        set => boundaryOutline = Enum.IsDefined(value) ? value : BoundaryOutlinePreset.Black;
     }
 
     public int BoundaryOpacity
@@ -95,20 +95,20 @@ public sealed class UltrawideSettings : EverestModuleSettings
         get => boundaryOpacity;
         // Clamped to 25..100, then rounded to the nearest 25: 62 gives 50, 63 gives 75, 10 gives
         // 25.
-        set => boundaryOpacity = (System.Math.Clamp(value, 25, 100) + 12) / 25 * 25;
+        set => boundaryOpacity = (Math.Clamp(value, 25, 100) + 12) / 25 * 25;
     }
 
     public BoundaryStylePreset BoundaryStyle
     {
         get => boundaryStyle;
-        set => boundaryStyle = System.Enum.IsDefined(value) ? value : default;
+        set => boundaryStyle = Enum.IsDefined(value) ? value : default;
     }
 
     public int BoundaryDim
     {
         get => boundaryDim;
         // Clamped to 0..100, then rounded to the nearest 10: 44 gives 40, 45 gives 50.
-        set => boundaryDim = (System.Math.Clamp(value, 0, 100) + 5) / 10 * 10;
+        set => boundaryDim = (Math.Clamp(value, 0, 100) + 5) / 10 * 10;
     }
     public bool PreserveSnowballs { get; set; } = true;
     public bool PreserveOshiro { get; set; } = true;
