@@ -23,7 +23,7 @@ internal sealed class BlackholeBackgroundHooks : IDisposable
         Func<VirtualRenderTarget?, int, VirtualRenderTarget>? allocate = null, Action<VirtualRenderTarget>? release = null)
     {
         this.controller = controller;
-        this.allocate = allocate ?? ((previous, width) => VirtualContent.CreateRenderTarget("Black Hole", width, 180, previous?.Depth ?? false, previous?.Preserve ?? true, previous?.MultiSampleCount ?? 0));
+        this.allocate = allocate ?? ((previous, width) => VirtualContent.CreateRenderTarget("Black Hole", width, ViewGeometry.ReferenceHeight, previous?.Depth ?? false, previous?.Preserve ?? true, previous?.MultiSampleCount ?? 0));
         this.release = release ?? (target => target.Dispose());
         hook = new Hook(typeof(BlackholeBG).GetMethod("BeforeRender", All)!,
             new Action<Action<BlackholeBG, Scene>, BlackholeBG, Scene>(RenderToBuffer));
@@ -52,7 +52,7 @@ internal sealed class BlackholeBackgroundHooks : IDisposable
     private void EnsureBuffer(BlackholeBG background, int width)
     {
         var old = (VirtualRenderTarget?)Buffer.GetValue(background);
-        if (old is null || old.IsDisposed || old.Width != width || old.Height != 180)
+        if (old is null || old.IsDisposed || old.Width != width || old.Height != ViewGeometry.ReferenceHeight)
         {
             // The replacement is allocated from the old target's settings and stored before the
             // old one is released, so the field never points at a disposed target.
@@ -70,8 +70,8 @@ internal sealed class BlackholeBackgroundHooks : IDisposable
         {
             var buffer = (VirtualRenderTarget?)Buffer.GetValue(background.Key);
             // After unhooking, widened buffers are shrunk back to 320.
-            if (buffer is not null && !buffer.IsDisposed && buffer.Width != 320)
-                EnsureBuffer(background.Key, 320);
+            if (buffer is not null && !buffer.IsDisposed && buffer.Width != ViewGeometry.ReferenceWidth)
+                EnsureBuffer(background.Key, ViewGeometry.ReferenceWidth);
         }
 
         backgrounds.Clear();

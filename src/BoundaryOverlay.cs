@@ -110,7 +110,7 @@ internal static class BoundaryOverlay
     internal static void Draw(ViewGeometry geometry, UltrawideSettings settings, Action<float, float, float, float, Color> draw)
     {
         // A width of 320 means there is nothing outside 16:9 to mark.
-        if (!settings.BoundaryEnabled || geometry.Width <= 320)
+        if (!settings.BoundaryEnabled || geometry.Width <= ViewGeometry.ReferenceWidth)
             return;
 
         // SideExtension is in 320x180 units; times 6 gives 1920x1080 overlay units. An extension

@@ -136,8 +136,8 @@ internal sealed class EntityBoundsHooks : IDisposable
         if (extension == 0)
             return level.IsInCamera(point, padding);
         // This is the 320x180 camera view, widened only horizontally.
-        return point.X >= level.Camera.X - extension - padding && point.X <= level.Camera.X + 320 + extension + padding &&
-            point.Y >= level.Camera.Y - padding && point.Y <= level.Camera.Y + 180 + padding;
+        return point.X >= level.Camera.X - extension - padding && point.X <= level.Camera.X + ViewGeometry.ReferenceWidth + extension + padding &&
+            point.Y >= level.Camera.Y - padding && point.Y <= level.Camera.Y + ViewGeometry.ReferenceHeight + padding;
     }
 
     private void PatchBirdZoom()
@@ -166,7 +166,7 @@ internal sealed class EntityBoundsHooks : IDisposable
     private IEnumerator BirdZoomIn(IEnumerator zoom, object fling)
     {
         if (!UltrawideModule.Settings.SkipFarewellBirdZoom || Engine.Scene is not Level level ||
-            level.Session.Area.ID != 10 || controller.SelectGeometry(level).Width <= 320)
+            level.Session.Area.ID != 10 || controller.SelectGeometry(level).Width <= ViewGeometry.ReferenceWidth)
             return zoom;
         // Keyed by routine instance so ZoomBack is skipped only where this routine's zoom-in was
         // skipped; Remove succeeds once per entry.

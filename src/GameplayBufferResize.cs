@@ -40,7 +40,7 @@ internal static class GameplayBufferResize {
     /// target is released, and the exception is rethrown.
     /// </summary>
     internal static void Resize(int width, Func<string, int, int, VirtualRenderTarget, VirtualRenderTarget> allocate, Action<VirtualRenderTarget> release) {
-        if (width is < 320 or > 960)
+        if (width is < ViewGeometry.ReferenceWidth or > 960)
             throw new ArgumentOutOfRangeException(nameof(width));
 
         // Index of the last fully swapped replacement; rollback walks back from here.
@@ -93,7 +93,7 @@ internal static class GameplayBufferResize {
     /// <summary>
     /// Screen buffers are 180 high and exactly the requested width.
     /// </summary>
-    private static Slot Screen(string name) => new(Find(name), 0, 180);
+    private static Slot Screen(string name) => new(Find(name), 0, ViewGeometry.ReferenceHeight);
     /// <summary>
     /// Mirror buffers add 64 to the width: width 480 gives 544×244.
     /// </summary>

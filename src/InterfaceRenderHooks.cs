@@ -64,7 +64,7 @@ namespace Celeste.Mod.UltrawideToggle
                     cursor.EmitDelegate<Func<Vector2, Vector2>>(p =>
                     {
                         if (controller.RenderingWideLevel)
-                            p.X = (p.X + ExtraSide) * 320f / controller.VisualWidth;
+                            p.X = (p.X + ExtraSide) * ViewGeometry.ReferenceWidth / controller.VisualWidth;
                         return p;
                     });
                 });

@@ -5,7 +5,7 @@ namespace Celeste.Mod.UltrawideToggle;
 /// </summary>
 internal sealed class MenuAspectTransition {
     internal const double Duration = 0.35;
-    private double from = 320, to = 320, elapsed = Duration;
+    private double from = ViewGeometry.ReferenceWidth, to = ViewGeometry.ReferenceWidth, elapsed = Duration;
     internal bool Complete => elapsed >= Duration;
     internal ViewGeometry Geometry {
         get {

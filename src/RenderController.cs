@@ -14,7 +14,7 @@ internal sealed class RenderController : IDisposable {
         typeof(Engine).GetMethod("UpdateView", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!;
     private static readonly FieldInfo ExitMode =
         typeof(LevelExit).GetField("mode", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!;
-    private int lastBufferWidth = 320;
+    private int lastBufferWidth = ViewGeometry.ReferenceWidth;
     private float outputWidth = 1920;
     private bool rendering, failed;
     private Scene? lastRenderedScene;
@@ -23,11 +23,11 @@ internal sealed class RenderController : IDisposable {
     private readonly SpinnerVisuals spinnerVisuals = new();
     private bool exitTargetPresented;
     private Scene? pendingMenuScene;
-    public ViewGeometry Geometry { get; private set; } = new(320);
+    public ViewGeometry Geometry { get; private set; } = new(ViewGeometry.ReferenceWidth);
     public int BufferWidth => Geometry.BufferWidth;
     public float VisualWidth => (float)Geometry.Width;
     public string Status { get; private set; } = "Original 16:9";
-    public bool RenderingWide => rendering && VisualWidth > 320;
+    public bool RenderingWide => rendering && VisualWidth > ViewGeometry.ReferenceWidth;
     public bool RenderingWideLevel => RenderingWide && Engine.Scene is Level;
     public float HudLeftOffset =>
         RenderingWideLevel
@@ -53,7 +53,7 @@ internal sealed class RenderController : IDisposable {
         outputWidth=(float)Geometry.HiresWidth;
         // UpdateView is re-run every frame so its hooked width sites read the new OutputWidth.
         UpdateView.Invoke(Engine.Instance,null);
-        if (VisualWidth<=320) {
+        if (VisualWidth<=ViewGeometry.ReferenceWidth) {
             EnsureBuffers(level);
             original();
             return;
@@ -77,7 +77,7 @@ internal sealed class RenderController : IDisposable {
             spinnerVisuals.Show(spinners,originalPosition,Geometry);
             // The camera moves left by SideExtension, so the original 320 columns stay centred in
             // the wider buffer.
-            camera.Viewport=new Viewport(0,0,BufferWidth,180);
+            camera.Viewport=new Viewport(0,0,BufferWidth,ViewGeometry.ReferenceHeight);
             camera.Position=originalPosition-new Vector2((float)Geometry.SideExtension,0);
             original();
             UltrawideSettings settings=UltrawideModule.Settings;
@@ -99,7 +99,7 @@ internal sealed class RenderController : IDisposable {
     }
 
     internal ViewGeometry SelectGeometry(Level? level) {
-        if (failed) return new(320);
+        if (failed) return new(ViewGeometry.ReferenceWidth);
         if (level is null) {
             // During an exit owned by the current scene, the width follows the eased transition
             // rather than the settings.
@@ -111,20 +111,20 @@ internal sealed class RenderController : IDisposable {
         }
         if (UltrawideModule.Settings.GameplayAspect==AspectPreset.Original16x9) {
             if (!failed) Status="Original 16:9";
-            return new(320);
+            return new(ViewGeometry.ReferenceWidth);
         }
         if (UltrawideModule.Settings.OriginalViewRooms.Contains(UltrawideModule.RoomKey(level))) {
             Status="Room override: original 16:9";
-            return new(320);
+            return new(ViewGeometry.ReferenceWidth);
         }
         // Any zoom, rotation, cutscene, non-standard viewport, origin or padding falls back to
         // 16:9.
         if (level.InCutscene || level.Zoom!=1 || level.ZoomTarget!=1 ||
             level.Camera.Zoom!=1 || level.Camera.Angle!=0 ||
-            level.Camera.Viewport.Width!=320 || level.Camera.Viewport.Height!=180 ||
+            level.Camera.Viewport.Width!=ViewGeometry.ReferenceWidth || level.Camera.Viewport.Height!=ViewGeometry.ReferenceHeight ||
             level.Camera.Origin!=Vector2.Zero || level.ScreenPadding!=0) {
             Status="Unsupported camera/cutscene fallback: original 16:9";
-            return new(320);
+            return new(ViewGeometry.ReferenceWidth);
         }
         ViewGeometry geometry=ResolveAspect(UltrawideModule.Settings.GameplayAspect);
         Status=$"Visual {geometry.Width:0.###}x180; gameplay 320x180";
@@ -141,7 +141,7 @@ internal sealed class RenderController : IDisposable {
             or LevelExit.Mode.CompletedInterlude);
     internal static ViewGeometry SelectNonLevelGeometry(
         Scene? scene,AspectPreset menuAspect,double displayAspect) =>
-        UsesMenuAspect(scene)?AspectPresets.Resolve(menuAspect,displayAspect):new(320);
+        UsesMenuAspect(scene)?AspectPresets.Resolve(menuAspect,displayAspect):new(ViewGeometry.ReferenceWidth);
 
     internal void BeginMenuExit(LevelExit exit) {
         // Only exits from a level rendered last frame animate. Other exits take the menu width
@@ -222,12 +222,12 @@ internal sealed class RenderController : IDisposable {
         if (pendingMenuScene is { } destination) {
             pendingMenuScene=null; Engine.Scene=destination;
         }
-        Geometry=new(320);
+        Geometry=new(ViewGeometry.ReferenceWidth);
         outputWidth=1920;
         // Without a graphics device there are no buffers or view to reset.
         if (Engine.Instance?.GraphicsDevice is null) return;
         if (Engine.Scene is Level && GameplayBuffers.Gameplay is not null &&
-            GameplayBuffers.Gameplay.Width!=320) GameplayBufferResize.Resize(320);
+            GameplayBuffers.Gameplay.Width!=ViewGeometry.ReferenceWidth) GameplayBufferResize.Resize(ViewGeometry.ReferenceWidth);
         UpdateView.Invoke(Engine.Instance,null);
     }
 }

@@ -72,7 +72,7 @@ internal sealed class RenderHooks : IDisposable {
     /// grow by half of extra, and hires ones by six times.
     /// </summary>
     private float ExpandWidth(float value) {
-        float extra=controller.VisualWidth-320;
+        float extra=controller.VisualWidth-ViewGeometry.ReferenceWidth;
         return value switch {
             160 or 960 => value+extra*(value==160?.5f:3),
             320 or 322 or 340 => value+extra,

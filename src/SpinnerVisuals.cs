@@ -29,14 +29,14 @@ internal sealed class SpinnerVisuals
     internal static bool InVisualView(Vector2 point, Vector2 camera, ViewGeometry geometry)
     {
         return point.X > camera.X - geometry.SideExtension - 16 &&
-            point.X < camera.X + 320 + geometry.SideExtension + 16 &&
-            point.Y > camera.Y - 16 && point.Y < camera.Y + 180 + 16;
+            point.X < camera.X + ViewGeometry.ReferenceWidth + geometry.SideExtension + 16 &&
+            point.Y > camera.Y - 16 && point.Y < camera.Y + ViewGeometry.ReferenceHeight + 16;
     }
 
     internal void Prepare(IEnumerable<Entity> entities, Vector2 camera, ViewGeometry geometry)
     {
         // At 320 or less there is no widened area, so the game's own sprite handling is enough.
-        if (geometry.Width <= 320)
+        if (geometry.Width <= ViewGeometry.ReferenceWidth)
         {
             return;
         }
@@ -59,7 +59,7 @@ internal sealed class SpinnerVisuals
         Vector2 camera,
         ViewGeometry geometry)
     {
-        if (geometry.Width <= 320)
+        if (geometry.Width <= ViewGeometry.ReferenceWidth)
         {
             return;
         }

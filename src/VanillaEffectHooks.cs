@@ -48,7 +48,7 @@ internal sealed class VanillaEffectHooks : IDisposable {
                 while (c.TryGotoNext(MoveType.After,
                     i => i.MatchLdflda(typeof(GlassBlockBg).FullName + "/Star", "Position") || i.MatchLdflda(typeof(GlassBlockBg).FullName + "/Ray", "Position"),
                     i => i.MatchLdfld<Vector2>(nameof(Vector2.X)))) {
-                    c.EmitDelegate<Func<float, float>>(x => Wide ? x * Width / 320 : x);
+                    c.EmitDelegate<Func<float, float>>(x => Wide ? x * Width / ViewGeometry.ReferenceWidth : x);
                     count++;
                 }
                 // Both Star and Ray positions must be scaled. Any other count fails the hook
@@ -71,7 +71,7 @@ internal sealed class VanillaEffectHooks : IDisposable {
                     c.Index -= 2;
                     // Width is a float, so the division is not truncated. A width of 480 gives a
                     // horizontal scale of 1.5.
-                    c.EmitDelegate<Func<Matrix, Matrix>>(matrix => Wide ? Matrix.CreateScale(Width / 320, 1, 1) * matrix : matrix);
+                    c.EmitDelegate<Func<Matrix, Matrix>>(matrix => Wide ? Matrix.CreateScale(Width / ViewGeometry.ReferenceWidth, 1, 1) * matrix : matrix);
                     count++;
                 }
                 if (count != 2) {
@@ -108,7 +108,7 @@ internal sealed class VanillaEffectHooks : IDisposable {
                         // This converts a fraction of the 320-wide view into a fraction of the
                         // wide view. With side 80 and width 480, 0.5 stays 0.5 and 0 becomes
                         // 80/480, about 0.167.
-                        p.X = (float)((p.X * 320 + geometry.SideExtension) / geometry.Width);
+                        p.X = (float)((p.X * ViewGeometry.ReferenceWidth + geometry.SideExtension) / geometry.Width);
                     }
                     return p;
                 });
@@ -298,7 +298,7 @@ internal sealed class VanillaEffectHooks : IDisposable {
                     // Owners are recorded only while the width differs from 320, so Dispose visits
                     // only fields that may hold widened targets. The weak table does not keep
                     // those owners alive.
-                    if (width != 320) {
+                    if (width != ViewGeometry.ReferenceWidth) {
                         var fields = resizedOwners.GetValue(owner, _ => new List<FieldInfo>());
                         if (!fields.Contains(field)) {
                             fields.Add(field);
@@ -362,8 +362,8 @@ internal sealed class VanillaEffectHooks : IDisposable {
         // buffers of their own width.
         foreach (var entry in resizedOwners) {
             foreach (var field in entry.Value) {
-                if (field.GetValue(entry.Key) is VirtualRenderTarget target && !target.IsDisposed && target.Width != 320) {
-                    field.SetValue(entry.Key, Resize(target, 320));
+                if (field.GetValue(entry.Key) is VirtualRenderTarget target && !target.IsDisposed && target.Width != ViewGeometry.ReferenceWidth) {
+                    field.SetValue(entry.Key, Resize(target, ViewGeometry.ReferenceWidth));
                 }
             }
         }
