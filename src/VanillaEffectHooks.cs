@@ -196,7 +196,7 @@ internal sealed class VanillaEffectHooks : IDisposable {
                             texture.DrawCentered(p, color, scale, rotation);
                         }
                     });
-                } else if (scaled && method.Parameters[2].ParameterType.MetadataType == Mono.Cecil.MetadataType.Single) {
+                } else if (scaled && method.Parameters[2].ParameterType.MetadataType == MetadataType.Single) {
                     c.EmitDelegate<Action<MTexture, Vector2, Color, float, float>>((texture, p, color, scale, rotation) => {
                         texture.DrawCentered(p, color, scale, rotation);
                         if (!Wide) {
